@@ -1,0 +1,456 @@
+namespace Fenvivia
+{
+  using Fenvivia.Properties;
+  using Microsoft.Win32;
+  using System;
+  using System.ComponentModel;
+  using System.Drawing;
+  using System.Drawing.Drawing2D;
+  using System.IO;
+  using System.Net;
+  using System.Windows.Forms;
+  using System.Diagnostics;
+
+  public class ComponentsUpdataDlg : Form
+  {
+    private string[] arg;
+    private System.ComponentModel.IContainer components;
+    private string[] strVer;
+    private DataGridView dgvComponentsVersion;
+    private Button btnDownLoad;
+    private Button btnLeave;
+    private Label labMessage;
+    private DataGridViewTextBoxColumn ComponentName;
+    private DataGridViewTextBoxColumn LocalComponetVersion;
+    private DataGridViewTextBoxColumn ServerCurrentVersion;
+    private DataGridViewTextBoxColumn UpdataStatus;
+    private DataGridViewButtonColumn UpdataLink;
+    private DataGridViewTextBoxColumn LinkUrl;
+    private Label labUpdata;
+    private string pagelink = "";
+    private BackgroundWorker bw = new BackgroundWorker();
+    private DownloadProcentage dp;
+    private SaveFileDialog saveFileDialog1;
+    private SetPercetage st;
+    private bool closeAfterDownload;
+    private bool downloadAbort;
+
+    public ComponentsUpdataDlg(string[] args)
+    {
+      this.dp = new DownloadProcentage();
+      this.bw.DoWork += new DoWorkEventHandler(this.bw_DoWork);
+      this.bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.bw_RunWorkerCompleted);
+      this.InitializeComponent();
+      try
+      {
+        // args[0] holds the rows and the page link, split by '@'; rows are split by '|'. A missing
+        // part shows the exception text in labMessage.
+        this.arg = args[0].Split(new char[] { '@' });
+        this.strVer = this.arg[0].Split(new char[] { '|' });
+        this.pagelink = this.arg[1];
+      }
+      catch (Exception exception)
+      {
+        this.labMessage.Text = exception.Message;
+      }
+    }
+
+    private void dp_FormClosing(object sender, FormClosingEventArgs e)
+    {
+      // Only while downloading: progress updates are detached and the flag stops the read loop
+      // after its current chunk.
+      if (this.bw.IsBusy)
+      {
+        this.st = (SetPercetage) Delegate.Remove(this.st, new SetPercetage(this.dp.setText));
+        this.downloadAbort = true;
+        MessageBox.Show("Nova Multicharts","下載中斷");
+      }
+    }
+
+    /// <summary>
+    /// Runs on the UI thread once the worker ends, whether the file finished or was aborted.
+    /// </summary>
+    private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    {
+      this.dp.Close();
+      if (this.closeAfterDownload)
+      {
+        Application.Exit();
+      }
+      this.downloadAbort = false;
+    }
+
+    private void bw_DoWork(object sender, DoWorkEventArgs e)
+    {
+      this.dp.FormClosing += new FormClosingEventHandler(this.dp_FormClosing);
+      this.st = (SetPercetage) Delegate.Combine(this.st, new SetPercetage(this.dp.setText));
+      this.downloadfile((string[]) e.Argument);
+    }
+
+    public void Excute()
+    {
+      try
+      {
+        int num = 0;
+        int num2 = 0;
+        string[] strArray;
+        foreach (string str in this.strVer)
+        {
+          DataGridViewRow row = new DataGridViewRow();
+          strArray = str.Split(new char[] { ',' });
+          string str2 = "";
+          int result = 0;
+          // Each row is name,local,server,status,url; rows with fewer than five fields are
+          // skipped.
+          if (strArray.Length > 4)
+          {
+            int.TryParse(strArray[3], out result);
+            switch (strArray[3])
+            {
+              case "0":
+                str2 = "不需更新";
+                break;
+
+              case "1":
+                str2 = "必要更新";
+                num2++;
+                break;
+
+              case "2":
+                str2 = "必要更新";
+                num2++;
+                break;
+
+              case "3":
+                str2 = "建議更新";
+                break;
+            }
+
+            row.CreateCells(this.dgvComponentsVersion, new object[] { strArray[0], strArray[1], strArray[2], str2, "下載", strArray[4] });
+            // Severity: status 3 gives 1, 0 gives 0, anything else gives 2. num keeps the highest,
+            // e.g. statuses 0,3,1 give num 2 and num2 1.
+            int num4 = (((result == 3) ? 1 : ((result == 0) ? 0 : 2)));
+            if (num4 > num)
+            {
+              num = num4;
+            }
+            switch (num4)
+            {
+              case 0:
+                // Status 0 still marks the server version red when its text differs from the local
+                // one.
+                if (strArray[1].CompareTo(strArray[2]) != 0)
+                {
+                  row.Cells[2].Style.ForeColor = Color.Red;
+                }
+                break;
+
+              case 1:
+                row.Cells[2].Style.ForeColor = Color.Red;
+                break;
+
+              case 2:
+                row.Cells[2].Style.ForeColor = Color.Red;
+                row.Cells[3].Style.ForeColor = Color.Red;
+                break;
+            }
+            row.ReadOnly = true;
+            this.dgvComponentsVersion.Rows.Add(row);
+          }
+        }
+        if (num == 2)
+        {
+          this.labUpdata.Text = string.Format("目前有{0}個必要更新，請更新元件後重新登入NovaMultiCharts", num2);
+        }
+      }
+      catch (Exception exception)
+      {
+        this.labMessage.Text = exception.Message;
+      }
+    }
+
+    private void dgvComponentsVersion_CellClick(object sender, DataGridViewCellEventArgs e)
+    {
+      // A new progress window on each click, since the previous one is closed when its download
+      // ends.
+      this.dp = null;
+      this.dp = new DownloadProcentage();
+      if (e.RowIndex >= 0)
+      {
+        if (e.ColumnIndex == this.UpdataLink.Index)
+        {
+          this.TopMost = false;
+          DataGridViewRow row = this.dgvComponentsVersion.Rows[e.RowIndex];
+          string str = row.Cells["Linkurl"].Value.ToString();
+          if (this.bw.IsBusy)
+          {
+            MessageBox.Show("其他下載進行中");
+          }
+          else
+          {
+            // The suggested file name is the last '/' segment of the URL, e.g. a/b/setup.exe gives
+            // setup.exe.
+            this.saveFileDialog1.FileName = str.Split(new char[] { '/' })[str.Split(new char[] { '/' }).Length - 1];
+            this.saveFileDialog1.AddExtension = true;
+            this.saveFileDialog1.Filter = "執行檔(*.exe)|*.exe|所有檔(*.*)|*.*";
+            DialogResult result = this.saveFileDialog1.ShowDialog();
+            if (result != DialogResult.Cancel)
+            {
+              this.dp.setComponentName(row.Cells["ComponentName"].Value.ToString());
+              this.dp.Show();
+              string[] strArray = new string[] { str, this.saveFileDialog1.FileName};
+              this.bw.RunWorkerAsync(strArray);
+              // Set after the worker starts. It is read only in RunWorkerCompleted, which runs on
+              // this UI thread after this handler returns.
+              if (row.Cells["ComponentName"].Value.ToString().Contains("下單元件"))
+              {
+                  this.closeAfterDownload = true;
+              }
+              Process[] processes = Process.GetProcesses();
+              foreach (Process p in processes)
+              {
+                  if (p.ProcessName == "Nova MultiCharts")
+                  {
+                      p.Kill();
+                  }
+              }
+            }
+          }
+        }
+      }
+    }
+
+    private void button1_Click(object sender, EventArgs e)
+    {
+      try
+      {
+        Process process = new Process();
+        process.StartInfo.FileName = "explorer.exe";
+        process.StartInfo.Arguments = this.pagelink;
+        process.Start();
+      }
+      catch (Exception exception)
+      {
+        this.labMessage.Text = exception.Message;
+      }
+    }
+
+    private void button2_Click(object sender, EventArgs e)
+    {
+      base.Close();
+    }
+
+    private void ComponentsUpdataDlg_Load(object sender, EventArgs e)
+    {
+      this.Excute();
+    }
+
+    public void downloadfile(string[] url_)
+    {
+      string requestUriString = url_[0];
+      HttpWebRequest request = (HttpWebRequest) WebRequest.Create(requestUriString);
+      HttpWebResponse response = (HttpWebResponse) request.GetResponse();
+      long contentLength = response.ContentLength;
+      Stream responseStream = response.GetResponseStream();
+      byte[] buffer = new byte[0x2000];
+      FileStream stream = new FileStream(url_[1], FileMode.Create, FileAccess.Write);
+      int count = 0;
+      long num2 = 0L;
+
+      string str = "";
+      do
+      {
+        count = responseStream.Read(buffer, 0, buffer.Length);
+        num2 += count;
+        if (count > 0)
+        {
+          stream.Write(buffer, 0, count);
+        }
+        // Progress is also reported for the final empty read; e.g. 4096 of 8192 bytes formats as
+        // 050.
+        str = string.Format("{0:000}", ((float) num2) / ((float) contentLength) * 100f);
+        // Copied to a local so a removal on the UI thread cannot clear it between the null check
+        // and Invoke.
+        SetPercetage handler = this.st;
+        if (handler != null)
+        {
+          this.Invoke(handler, new object[] {str});
+        }
+      }
+      while((count > 0) && (downloadAbort == false) );
+      stream.Close();
+      if(this.downloadAbort)
+      {
+        request.Abort();
+      }
+      
+      response.Close();
+      this.downloadAbort = false;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing && (this.components != null))
+      {
+        this.components.Dispose();
+      }
+      base.Dispose(disposing);
+    }
+
+    private void InitializeComponent()
+    {
+      System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ComponentsUpdataDlg));
+      System.Windows.Forms.DataGridViewCellStyle dataGridViewCellStyle = new System.Windows.Forms.DataGridViewCellStyle();
+      this.dgvComponentsVersion = new System.Windows.Forms.DataGridView();
+      this.ComponentName = new System.Windows.Forms.DataGridViewTextBoxColumn();
+      this.LocalComponetVersion = new System.Windows.Forms.DataGridViewTextBoxColumn();
+      this.ServerCurrentVersion = new System.Windows.Forms.DataGridViewTextBoxColumn();
+      this.UpdataStatus = new System.Windows.Forms.DataGridViewTextBoxColumn();
+      this.UpdataLink = new System.Windows.Forms.DataGridViewButtonColumn();
+      this.LinkUrl = new System.Windows.Forms.DataGridViewTextBoxColumn();
+      this.btnDownLoad = new System.Windows.Forms.Button();
+      this.btnLeave = new System.Windows.Forms.Button();
+      this.labMessage = new System.Windows.Forms.Label();
+      this.labUpdata = new System.Windows.Forms.Label();
+      this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
+      ((System.ComponentModel.ISupportInitialize)(this.dgvComponentsVersion)).BeginInit();
+      this.SuspendLayout();
+      // 
+      // dgvComponentsVersion
+      // 
+      this.dgvComponentsVersion.AccessibleDescription = null;
+      this.dgvComponentsVersion.AccessibleName = null;
+      this.dgvComponentsVersion.AllowDrop = true;
+      this.dgvComponentsVersion.AllowUserToAddRows = false;
+      this.dgvComponentsVersion.AllowUserToDeleteRows = false;
+      resources.ApplyResources(this.dgvComponentsVersion, "dgvComponentsVersion");
+      this.dgvComponentsVersion.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.ColumnHeader;
+      this.dgvComponentsVersion.BackgroundImage = null;
+      this.dgvComponentsVersion.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
+      this.dgvComponentsVersion.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+      this.dgvComponentsVersion.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
+            this.ComponentName,
+            this.LocalComponetVersion,
+            this.ServerCurrentVersion,
+            this.UpdataStatus,
+            this.UpdataLink,
+            this.LinkUrl});
+      this.dgvComponentsVersion.Font = null;
+      this.dgvComponentsVersion.Name = "dgvComponentsVersion";
+      dataGridViewCellStyle.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
+      dataGridViewCellStyle.BackColor = System.Drawing.SystemColors.Control;
+      dataGridViewCellStyle.Font = new System.Drawing.Font("新細明體", 10F);
+      dataGridViewCellStyle.ForeColor = System.Drawing.SystemColors.WindowText;
+      dataGridViewCellStyle.SelectionBackColor = System.Drawing.SystemColors.Highlight;
+      dataGridViewCellStyle.SelectionForeColor = System.Drawing.SystemColors.HighlightText;
+      dataGridViewCellStyle.WrapMode = System.Windows.Forms.DataGridViewTriState.True;
+      this.dgvComponentsVersion.RowHeadersDefaultCellStyle = dataGridViewCellStyle;
+      this.dgvComponentsVersion.RowTemplate.Height = 32;
+      this.dgvComponentsVersion.RowTemplate.ReadOnly = true;
+      this.dgvComponentsVersion.CellClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.dgvComponentsVersion_CellClick);
+      // 
+      // ComponentName
+      // 
+      this.ComponentName.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.None;
+      resources.ApplyResources(this.ComponentName, "ComponentName");
+      this.ComponentName.Name = "ComponentName";
+      // 
+      // LocalComponetVersion
+      // 
+      this.LocalComponetVersion.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.None;
+      resources.ApplyResources(this.LocalComponetVersion, "LocalComponetVersion");
+      this.LocalComponetVersion.Name = "LocalComponetVersion";
+      // 
+      // ServerCurrentVersion
+      // 
+      this.ServerCurrentVersion.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.None;
+      resources.ApplyResources(this.ServerCurrentVersion, "ServerCurrentVersion");
+      this.ServerCurrentVersion.Name = "ServerCurrentVersion";
+      // 
+      // UpdataStatus
+      // 
+      this.UpdataStatus.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.None;
+      resources.ApplyResources(this.UpdataStatus, "UpdataStatus");
+      this.UpdataStatus.Name = "UpdataStatus";
+      // 
+      // UpdataLink
+      // 
+      this.UpdataLink.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.None;
+      resources.ApplyResources(this.UpdataLink, "UpdataLink");
+      this.UpdataLink.Name = "UpdataLink";
+      this.UpdataLink.ReadOnly = true;
+      this.UpdataLink.Resizable = System.Windows.Forms.DataGridViewTriState.False;
+      // 
+      // LinkUrl
+      // 
+      resources.ApplyResources(this.LinkUrl, "LinkUrl");
+      this.LinkUrl.Name = "LinkUrl";
+      // 
+      // btnDownLoad
+      // 
+      this.btnDownLoad.AccessibleDescription = null;
+      this.btnDownLoad.AccessibleName = null;
+      resources.ApplyResources(this.btnDownLoad, "btnDownLoad");
+      this.btnDownLoad.BackgroundImage = null;
+      this.btnDownLoad.Font = null;
+      this.btnDownLoad.Name = "btnDownLoad";
+      this.btnDownLoad.UseVisualStyleBackColor = true;
+      this.btnDownLoad.Click += new System.EventHandler(this.button1_Click);
+      // 
+      // btnLeave
+      // 
+      this.btnLeave.AccessibleDescription = null;
+      this.btnLeave.AccessibleName = null;
+      resources.ApplyResources(this.btnLeave, "btnLeave");
+      this.btnLeave.BackgroundImage = null;
+      this.btnLeave.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+      this.btnLeave.Font = null;
+      this.btnLeave.Name = "btnLeave";
+      this.btnLeave.UseVisualStyleBackColor = true;
+      this.btnLeave.Click += new System.EventHandler(this.button2_Click);
+      // 
+      // labMessage
+      // 
+      this.labMessage.AccessibleDescription = null;
+      this.labMessage.AccessibleName = null;
+      resources.ApplyResources(this.labMessage, "labMessage");
+      this.labMessage.ForeColor = System.Drawing.Color.Red;
+      this.labMessage.Name = "labMessage";
+      // 
+      // labUpdata
+      // 
+      this.labUpdata.AccessibleDescription = null;
+      this.labUpdata.AccessibleName = null;
+      resources.ApplyResources(this.labUpdata, "labUpdata");
+      this.labUpdata.ForeColor = System.Drawing.Color.Red;
+      this.labUpdata.Name = "labUpdata";
+      // 
+      // saveFileDialog1
+      // 
+      resources.ApplyResources(this.saveFileDialog1, "saveFileDialog1");
+      // 
+      // ComponentsUpdataDlg
+      // 
+      this.AccessibleDescription = null;
+      this.AccessibleName = null;
+      resources.ApplyResources(this, "$this");
+      this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+      this.BackgroundImage = null;
+      this.CancelButton = this.btnLeave;
+      this.Controls.Add(this.labUpdata);
+      this.Controls.Add(this.labMessage);
+      this.Controls.Add(this.btnLeave);
+      this.Controls.Add(this.btnDownLoad);
+      this.Controls.Add(this.dgvComponentsVersion);
+      this.Font = null;
+      this.Name = "ComponentsUpdataDlg";
+      this.ShowInTaskbar = false;
+      this.TopMost = true;
+      this.Load += new System.EventHandler(this.ComponentsUpdataDlg_Load);
+      ((System.ComponentModel.ISupportInitialize)(this.dgvComponentsVersion)).EndInit();
+      this.ResumeLayout(false);
+      this.PerformLayout();
+
+    }
+  }
+}
