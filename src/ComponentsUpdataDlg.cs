@@ -171,10 +171,6 @@ namespace Fenvivia
 
     private void dgvComponentsVersion_CellClick(object sender, DataGridViewCellEventArgs e)
     {
-      // A new progress window on each click, since the previous one is closed when its download
-      // ends.
-      this.dp = null;
-      this.dp = new DownloadProcentage();
       if (e.RowIndex >= 0)
       {
         if (e.ColumnIndex == this.UpdataLink.Index)
@@ -196,6 +192,9 @@ namespace Fenvivia
             DialogResult result = this.saveFileDialog1.ShowDialog();
             if (result != DialogResult.Cancel)
             {
+              // A new progress window for each download, since the previous one is closed when its
+              // download ends.
+              this.dp = new DownloadProcentage();
               this.dp.setComponentName(row.Cells["ComponentName"].Value.ToString());
               this.dp.Show();
               string[] strArray = new string[] { str, this.saveFileDialog1.FileName};
