@@ -205,13 +205,10 @@ namespace Fenvivia
               {
                   this.closeAfterDownload = true;
               }
-              Process[] processes = Process.GetProcesses();
+              Process[] processes = Process.GetProcessesByName("Nova MultiCharts");
               foreach (Process p in processes)
               {
-                  if (p.ProcessName == "Nova MultiCharts")
-                  {
-                      p.Kill();
-                  }
+                  p.Kill();
               }
             }
           }
