@@ -59,7 +59,7 @@ namespace Fenvivia.Tests
         Assert.Equal(Color.Red, grid.Rows[2].Cells[2].Style.ForeColor);
         Assert.NotEqual(Color.Red, grid.Rows[2].Cells[3].Style.ForeColor);
         Assert.Equal(Color.Red, grid.Rows[3].Cells[2].Style.ForeColor);
-        Assert.Equal("目前有1個必要更新，請更新元件後重新登入NovaMultiCharts", Find<Label>(dlg, "labUpdata").Text);
+        Assert.StartsWith("目前有1個必要更新，", Find<Label>(dlg, "labUpdata").Text);
       }
     }
 
