@@ -68,12 +68,18 @@ namespace Fenvivia
     }
 
     /// <summary>
-    /// Runs on the UI thread once the worker ends, whether the file finished or was aborted.
+    /// Runs on the UI thread once the worker ends, whether the file finished, was aborted or failed;
+    /// a failure shows its message in labMessage and keeps the dialog open.
     /// </summary>
     private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       this.dp.Close();
-      if (this.closeAfterDownload)
+      if (e.Error != null)
+      {
+        this.labMessage.Text = e.Error.Message;
+        this.closeAfterDownload = false;
+      }
+      else if (this.closeAfterDownload)
       {
         Application.Exit();
       }

@@ -117,7 +117,7 @@ namespace Fenvivia.Tests
     }
 
     [Fact]
-    public void DownloadSavesTheServedBytesAndClosesTheProgressWindow()
+    public void DownloadSavesTheServedBytesOrShowsWhyItFailed()
     {
       byte[] data = new byte[100000];
       new Random(1).NextBytes(data);
@@ -147,6 +147,16 @@ namespace Fenvivia.Tests
           PumpUntil(() => dp.IsDisposed);
           Assert.True(dp.IsDisposed);
           Assert.Equal(data, File.ReadAllBytes(file));
+
+          // With the server gone the download fails, and the list says why.
+          server.Close();
+          dp = new DownloadProcentage();
+          typeof(ComponentsUpdataDlg).GetField("dp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dlg, dp);
+          dp.Show();
+          ((BackgroundWorker) Field(dlg, "bw")).RunWorkerAsync(new string[] { url, file });
+          PumpUntil(() => dp.IsDisposed);
+          Assert.True(dp.IsDisposed);
+          Assert.NotEqual("", Find<Label>(dlg, "labMessage").Text);
         }
       }
       finally
