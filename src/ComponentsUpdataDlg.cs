@@ -73,6 +73,7 @@ namespace Fenvivia
     /// </summary>
     private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
+      this.st = (SetPercetage) Delegate.Remove(this.st, new SetPercetage(this.dp.setText));
       this.dp.Close();
       if (e.Error != null)
       {
