@@ -252,42 +252,47 @@ namespace Fenvivia
     {
       string requestUriString = url_[0];
       HttpWebRequest request = (HttpWebRequest) WebRequest.Create(requestUriString);
-      HttpWebResponse response = (HttpWebResponse) request.GetResponse();
-      long contentLength = response.ContentLength;
-      Stream responseStream = response.GetResponseStream();
-      byte[] buffer = new byte[0x2000];
-      FileStream stream = new FileStream(url_[1], FileMode.Create, FileAccess.Write);
-      int count = 0;
-      long num2 = 0L;
+      // The response and the file are closed also when reading or writing throws.
+      using (HttpWebResponse response = (HttpWebResponse) request.GetResponse())
+      {
+        long contentLength = response.ContentLength;
+        Stream responseStream = response.GetResponseStream();
+        byte[] buffer = new byte[0x2000];
+        using (FileStream stream = new FileStream(url_[1], FileMode.Create, FileAccess.Write))
+        {
+          int count = 0;
+          long num2 = 0L;
 
-      string str = "";
-      do
-      {
-        count = responseStream.Read(buffer, 0, buffer.Length);
-        num2 += count;
-        if (count > 0)
-        {
-          stream.Write(buffer, 0, count);
+          string str = "";
+          do
+          {
+            count = responseStream.Read(buffer, 0, buffer.Length);
+            num2 += count;
+            if (count > 0)
+            {
+              stream.Write(buffer, 0, count);
+            }
+            // Progress is also reported for the final empty read; e.g. 4096 of 8192 bytes formats as
+            // 050.
+            str = string.Format("{0:000}", ((float) num2) / ((float) contentLength) * 100f);
+            // Copied to a local so a removal on the UI thread cannot clear it between the null check
+            // and Invoke.
+            SetPercetage handler = this.st;
+            if (handler != null)
+            {
+              this.Invoke(handler, new object[] {str});
+            }
+          }
+          while((count > 0) && (downloadAbort == false) );
+          stream.Close();
         }
-        // Progress is also reported for the final empty read; e.g. 4096 of 8192 bytes formats as
-        // 050.
-        str = string.Format("{0:000}", ((float) num2) / ((float) contentLength) * 100f);
-        // Copied to a local so a removal on the UI thread cannot clear it between the null check
-        // and Invoke.
-        SetPercetage handler = this.st;
-        if (handler != null)
+        if(this.downloadAbort)
         {
-          this.Invoke(handler, new object[] {str});
+          request.Abort();
         }
-      }
-      while((count > 0) && (downloadAbort == false) );
-      stream.Close();
-      if(this.downloadAbort)
-      {
-        request.Abort();
-      }
       
-      response.Close();
+        response.Close();
+      }
       this.downloadAbort = false;
     }
 
