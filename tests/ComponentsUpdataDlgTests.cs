@@ -41,6 +41,18 @@ namespace Fenvivia.Tests
       }
     }
 
+    // What a click on 下載 does once the save dialog names the file; returns the progress window
+    // once the download has ended or the wait has run out.
+    private static DownloadProcentage Download(ComponentsUpdataDlg dlg, string url, string file)
+    {
+      DownloadProcentage dp = new DownloadProcentage();
+      dlg.GetType().GetField("dp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dlg, dp);
+      dp.Show();
+      ((BackgroundWorker) Field(dlg, "bw")).RunWorkerAsync(new string[] { url, file });
+      PumpUntil(() => dp.IsDisposed);
+      return dp;
+    }
+
     [Fact]
     public void ListsEachComponentWithItsStatus()
     {
@@ -140,22 +152,12 @@ namespace Fenvivia.Tests
       {
         using (ComponentsUpdataDlg dlg = Open("更新元件,1.0,1.1,3," + url + "@http://h/"))
         {
-          // What a click on 下載 does once the save dialog names the file.
-          DownloadProcentage dp = (DownloadProcentage) Field(dlg, "dp");
-          dp.Show();
-          ((BackgroundWorker) Field(dlg, "bw")).RunWorkerAsync(new string[] { url, file });
-          PumpUntil(() => dp.IsDisposed);
-          Assert.True(dp.IsDisposed);
+          Assert.True(Download(dlg, url, file).IsDisposed);
           Assert.Equal(data, File.ReadAllBytes(file));
 
           // With the server gone the download fails, and the list says why.
           server.Close();
-          dp = new DownloadProcentage();
-          typeof(ComponentsUpdataDlg).GetField("dp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dlg, dp);
-          dp.Show();
-          ((BackgroundWorker) Field(dlg, "bw")).RunWorkerAsync(new string[] { url, file });
-          PumpUntil(() => dp.IsDisposed);
-          Assert.True(dp.IsDisposed);
+          Assert.True(Download(dlg, url, file).IsDisposed);
           Assert.NotEqual("", Find<Label>(dlg, "labMessage").Text);
         }
       }
