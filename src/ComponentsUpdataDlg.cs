@@ -98,55 +98,55 @@ namespace Fenvivia
     {
       try
       {
-        int num = 0;
-        int num2 = 0;
-        string[] strArray;
-        foreach (string str in this.strVer)
+        int highestSeverity = 0;
+        int necessaryUpdates = 0;
+        string[] fields;
+        foreach (string line in this.strVer)
         {
           DataGridViewRow row = new DataGridViewRow();
-          strArray = str.Split(new char[] { ',' });
-          string str2 = "";
-          int result = 0;
+          fields = line.Split(new char[] { ',' });
+          string statusText = "";
+          int status = 0;
           // Each row is name,local,server,status,url; rows with fewer than five fields are
           // skipped.
-          if (strArray.Length > 4)
+          if (fields.Length > 4)
           {
-            int.TryParse(strArray[3], out result);
-            switch (strArray[3])
+            int.TryParse(fields[3], out status);
+            switch (fields[3])
             {
               case "0":
-                str2 = "不需更新";
+                statusText = "不需更新";
                 break;
 
               case "1":
-                str2 = "必要更新";
-                num2++;
+                statusText = "必要更新";
+                necessaryUpdates++;
                 break;
 
               case "2":
-                str2 = "必要更新";
-                num2++;
+                statusText = "必要更新";
+                necessaryUpdates++;
                 break;
 
               case "3":
-                str2 = "建議更新";
+                statusText = "建議更新";
                 break;
             }
 
-            row.CreateCells(this.dgvComponentsVersion, new object[] { strArray[0], strArray[1], strArray[2], str2, "下載", strArray[4] });
-            // Severity: status 3 gives 1, 0 gives 0, anything else gives 2. num keeps the highest,
-            // e.g. statuses 0,3,1 give num 2 and num2 1.
-            int num4 = (((result == 3) ? 1 : ((result == 0) ? 0 : 2)));
-            if (num4 > num)
+            row.CreateCells(this.dgvComponentsVersion, new object[] { fields[0], fields[1], fields[2], statusText, "下載", fields[4] });
+            // Severity: status 3 gives 1, 0 gives 0, anything else gives 2. highestSeverity keeps the
+            // highest, e.g. statuses 0,3,1 give highestSeverity 2 and necessaryUpdates 1.
+            int severity = (status == 3) ? 1 : ((status == 0) ? 0 : 2);
+            if (severity > highestSeverity)
             {
-              num = num4;
+              highestSeverity = severity;
             }
-            switch (num4)
+            switch (severity)
             {
               case 0:
                 // Status 0 still marks the server version red when its text differs from the local
                 // one.
-                if (strArray[1].CompareTo(strArray[2]) != 0)
+                if (fields[1].CompareTo(fields[2]) != 0)
                 {
                   row.Cells[2].Style.ForeColor = Color.Red;
                 }
@@ -165,9 +165,9 @@ namespace Fenvivia
             this.dgvComponentsVersion.Rows.Add(row);
           }
         }
-        if (num == 2)
+        if (highestSeverity == 2)
         {
-          this.labUpdata.Text = string.Format("目前有{0}個必要更新，請更新元件後重新登入NovaMultiCharts", num2);
+          this.labUpdata.Text = string.Format("目前有{0}個必要更新，請更新元件後重新登入NovaMultiCharts", necessaryUpdates);
         }
       }
       catch (Exception exception)
