@@ -184,7 +184,7 @@ namespace Fenvivia
         {
           this.TopMost = false;
           DataGridViewRow row = this.dgvComponentsVersion.Rows[e.RowIndex];
-          string str = row.Cells["Linkurl"].Value.ToString();
+          string url = row.Cells["Linkurl"].Value.ToString();
           if (this.bw.IsBusy)
           {
             MessageBox.Show("其他下載進行中");
@@ -193,7 +193,7 @@ namespace Fenvivia
           {
             // The suggested file name is the last '/' segment of the URL, e.g. a/b/setup.exe gives
             // setup.exe.
-            this.saveFileDialog1.FileName = str.Split(new char[] { '/' })[str.Split(new char[] { '/' }).Length - 1];
+            this.saveFileDialog1.FileName = url.Split(new char[] { '/' })[url.Split(new char[] { '/' }).Length - 1];
             this.saveFileDialog1.AddExtension = true;
             this.saveFileDialog1.Filter = "執行檔(*.exe)|*.exe|所有檔(*.*)|*.*";
             DialogResult result = this.saveFileDialog1.ShowDialog();
@@ -204,8 +204,7 @@ namespace Fenvivia
               this.dp = new DownloadProcentage();
               this.dp.setComponentName(row.Cells["ComponentName"].Value.ToString());
               this.dp.Show();
-              string[] strArray = new string[] { str, this.saveFileDialog1.FileName};
-              this.bw.RunWorkerAsync(strArray);
+              this.bw.RunWorkerAsync(new string[] { url, this.saveFileDialog1.FileName });
               // Set after the worker starts. It is read only in RunWorkerCompleted, which runs on
               // this UI thread after this handler returns.
               if (row.Cells["ComponentName"].Value.ToString().Contains("下單元件"))
@@ -248,39 +247,38 @@ namespace Fenvivia
       this.Excute();
     }
 
-    public void downloadfile(string[] url_)
+    public void downloadfile(string[] urlAndFile)
     {
-      string requestUriString = url_[0];
-      HttpWebRequest request = (HttpWebRequest) WebRequest.Create(requestUriString);
+      HttpWebRequest request = (HttpWebRequest) WebRequest.Create(urlAndFile[0]);
       // The response and the file are closed also when reading or writing throws.
       using (HttpWebResponse response = (HttpWebResponse) request.GetResponse())
       {
         long contentLength = response.ContentLength;
         Stream responseStream = response.GetResponseStream();
         byte[] buffer = new byte[0x2000];
-        using (FileStream stream = new FileStream(url_[1], FileMode.Create, FileAccess.Write))
+        using (FileStream stream = new FileStream(urlAndFile[1], FileMode.Create, FileAccess.Write))
         {
           int count = 0;
-          long num2 = 0L;
+          long received = 0L;
 
-          string str = "";
+          string percentText = "";
           do
           {
             count = responseStream.Read(buffer, 0, buffer.Length);
-            num2 += count;
+            received += count;
             if (count > 0)
             {
               stream.Write(buffer, 0, count);
             }
             // Progress is also reported for the final empty read; e.g. 4096 of 8192 bytes formats as
             // 050.
-            str = string.Format("{0:000}", ((float) num2) / ((float) contentLength) * 100f);
+            percentText = string.Format("{0:000}", (float) received / contentLength * 100f);
             // Copied to a local so a removal on the UI thread cannot clear it between the null check
             // and Invoke.
             SetPercetage handler = this.st;
             if (handler != null)
             {
-              this.Invoke(handler, new object[] {str});
+              this.Invoke(handler, new object[] {percentText});
             }
           }
           while((count > 0) && (downloadAbort == false) );
