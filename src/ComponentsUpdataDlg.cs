@@ -222,7 +222,7 @@ namespace Fenvivia
       }
     }
 
-    private void button1_Click(object sender, EventArgs e)
+    private void btnDownLoad_Click(object sender, EventArgs e)
     {
       try
       {
@@ -237,7 +237,7 @@ namespace Fenvivia
       }
     }
 
-    private void button2_Click(object sender, EventArgs e)
+    private void btnLeave_Click(object sender, EventArgs e)
     {
       base.Close();
     }
@@ -401,7 +401,7 @@ namespace Fenvivia
       this.btnDownLoad.Font = null;
       this.btnDownLoad.Name = "btnDownLoad";
       this.btnDownLoad.UseVisualStyleBackColor = true;
-      this.btnDownLoad.Click += new System.EventHandler(this.button1_Click);
+      this.btnDownLoad.Click += new System.EventHandler(this.btnDownLoad_Click);
       // 
       // btnLeave
       // 
@@ -413,7 +413,7 @@ namespace Fenvivia
       this.btnLeave.Font = null;
       this.btnLeave.Name = "btnLeave";
       this.btnLeave.UseVisualStyleBackColor = true;
-      this.btnLeave.Click += new System.EventHandler(this.button2_Click);
+      this.btnLeave.Click += new System.EventHandler(this.btnLeave_Click);
       // 
       // labMessage
       // 
