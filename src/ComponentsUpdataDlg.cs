@@ -282,14 +282,11 @@ namespace Fenvivia
             }
           }
           while((count > 0) && (downloadAbort == false) );
-          stream.Close();
         }
         if(this.downloadAbort)
         {
           request.Abort();
         }
-      
-        response.Close();
       }
       this.downloadAbort = false;
     }
